@@ -166,7 +166,7 @@ class LicenseValidator
         {
             switch (licenseType)
             {
-                case LicenseType.File:
+                case LicenseType.Path:
                     licenseAsString = license;
                     break;
                 case LicenseType.String:
@@ -241,7 +241,7 @@ class LicenseValidator
             // and a pattern matching nothing adds nothing.
             Matcher matcher = new();
 
-            // Patterns without a drive are resolved against the current working directory.
+            // Patterns without a drive or a leading '/' are resolved against the current working directory.
             string baseDir = Environment.CurrentDirectory;
             int driveIndex = fp.IndexOf(":/");
             if (driveIndex >= 0)
@@ -251,6 +251,11 @@ class LicenseValidator
                 int idx = driveIndex + 2;
                 baseDir = fp.Substring(0, idx);
                 fp = fp.Substring(idx);
+            }
+            else if (fp.StartsWith("/"))
+            {
+                baseDir = "/";
+                fp = fp.Substring(1);
             }
 
             matcher.AddInclude(fp);
