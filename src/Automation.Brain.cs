@@ -573,7 +573,7 @@ internal class AutomationCommands
             using (DbConnection inputDbConnection = EaDbConnectionProvider.OpenNewDbConnection(connectionInfoInput))
             using (DbConnection outputDbConnection = EaDbConnectionProvider.OpenNewDbConnection(connectionInfoOutput))
             {
-                IEaDbReader readInput = service.GetEaDbReader(connectionInfoInput.ProviderName, inputDbConnection);
+                using IEaDbReader readInput = service.GetEaDbReader(connectionInfoInput.ProviderName, inputDbConnection);
 
                 EaProfileReader profileReader = UniqueMintFactoryHelper.InitializeProfileReader(intermediateModel);
                 profileReader.AddEAInternalProfiles(readInput);
@@ -582,9 +582,9 @@ internal class AutomationCommands
                 root1 = intermediateModel.Read(service.GetReadConverter(readInput));
 
                 //Hier OutputConnection
-                service.GetEaDbReader(connectionInfoOutput.ProviderName, outputDbConnection);
+                using IEaDbReader readOutput = service.GetEaDbReader(connectionInfoOutput.ProviderName, outputDbConnection);
 
-                root2 = intermediateModel.Read(service.GetReadConverter(readInput));
+                root2 = intermediateModel.Read(service.GetReadConverter(readOutput));
 
                 AbstractWriteAdapter<EaDbTaskTransaction> writer = service.GetEaDbWriter(connectionInfoOutput.ProviderName, outputDbConnection);
 
@@ -626,7 +626,7 @@ internal class AutomationCommands
                     // This goes straight to the console, not through the message log used
                     // elsewhere.
                     Console.WriteLine("Truncating table " + tableName);
-                    var command = connection.CreateCommand();
+                    using var command = connection.CreateCommand();
                     command.CommandText = "truncate table " + tableName;
                     command.CommandType = System.Data.CommandType.Text;
                     // A failing command throws out of the loop. Tables truncated before it stay

@@ -625,7 +625,7 @@ namespace LemonTree.Backend.Implementation.Manager
             var service = new EaFileConnectionService(mServiceProvider.GetRequiredService<IAllowedModelSourceResolver>());
             ConnectionInfo connectionInfo = EaDbConnectionProvider.ResolveConnectionString(target.ConnectionString);
             using DbConnection connection = EaDbConnectionProvider.OpenNewDbConnection(connectionInfo);
-            service.GetEaDbWriter(connectionInfo.ProviderName, connection).Save(repository, merged, baseRevision, LieberLieber.UniqueMint.SaveOptions.Default);
+            service.GetEaDbWriter(connectionInfo.ProviderName, connection).Save(repository, baseRevision, merged, LieberLieber.UniqueMint.SaveOptions.Default);
         }
     }
 }

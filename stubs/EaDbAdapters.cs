@@ -26,7 +26,7 @@ namespace LieberLieber.UniqueMint.Adapters
         /// <summary>
         /// Writes revision whole; baseRevision is what the model held before.
         /// </summary>
-        public abstract void Save(IIntermediateRepository repository, ObjectId revision, ObjectId baseRevision, SaveOptions options);
+        public abstract void Save(IIntermediateRepository repository, ObjectId baseRevision, ObjectId revision, SaveOptions options);
     }
 }
 
@@ -215,7 +215,7 @@ namespace LieberLieber.UniqueMint.Adapter.ReadEaDB
             mConnection = connection;
         }
 
-        public override void Save(IIntermediateRepository repository, ObjectId revision, ObjectId baseRevision, SaveOptions options)
+        public override void Save(IIntermediateRepository repository, ObjectId baseRevision, ObjectId revision, SaveOptions options)
         {
             var elements = repository.GetElements(revision).ToLookup(e => e.Table);
             var ids = new Dictionary<EaTable, Dictionary<string, int>>();

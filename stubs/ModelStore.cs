@@ -188,7 +188,7 @@ namespace LieberLieber.UniqueMint
 
         public void Save<TTransaction>(ObjectId from, ObjectId to, AbstractWriteAdapter<TTransaction> writer, SaveOptions options)
         {
-            writer.Save(this, to, from, options);
+            writer.Save(this, from, to, options);
         }
     }
 

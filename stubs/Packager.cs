@@ -351,7 +351,7 @@ namespace LemonTree.Packager.PackageFormats
             // The component's parent is not in the package; its key travels in the metadata.
             ObjectId revision = repository.Read(elements.Select(e =>
                 e.Table == EaTable.t_package && e.Key == component.Guid ? e.With("Parent_ID", null) : e));
-            new EaDbWriterBase(connection).Save(repository, revision, repository.EmptyModel, SaveOptions.Default);
+            new EaDbWriterBase(connection).Save(repository, repository.EmptyModel, revision, SaveOptions.Default);
 
             using DbCommand command = connection.CreateCommand();
             command.CommandText = "CREATE TABLE mpms_metadata (Guid VARCHAR(40), Name VARCHAR(255), Version VARCHAR(50), ParentGuid VARCHAR(40), ReadOnly INTEGER, ReleaseNotes TEXT);"

@@ -66,7 +66,7 @@ public static class Program
             // The indexer throws for an enum value missing from verbosity_mapping, so each
             // LoggingVerbosityEnum member needs an entry.
             loggingLevel = verbosity_mapping[verbosity];
-            ServiceProvider? serviceProvider = BuildServiceProvider(loggingLevel);
+            using ServiceProvider? serviceProvider = BuildServiceProvider(loggingLevel);
             // The handlers read these static fields rather than taking them as arguments, so both
             // must be assigned before MapResult dispatches.
             license = new LicenseValidator(serviceProvider.GetRequiredService<ILoggerFactory>());
