@@ -66,7 +66,7 @@ internal class AutomationCommands
     /// <summary>
     /// Session executor
     /// </summary>
-    internal ExitCode RunDiffMerge(ILemonTreeSession session, bool diffOnly, string outputPath = "", bool failOnConflict = true, string sessionFile = "", bool dryRun = false, string exportFile = "", bool exportHtml = false)
+    internal ExitCode RunDiffMerge(ILemonTreeSession session, bool diffOnly, string outputPath = "", bool failOnConflict = true, string sessionFile = "", bool dryRun = false, string exportFile = "", bool includeDiagrams = false)
     {
         try
         {
@@ -162,7 +162,7 @@ internal class AutomationCommands
             if (!string.IsNullOrEmpty(exportFile))
             {
                 var reportCreator = new ChangeReportWriter();
-                reportCreator.WriteReport(_context, myPreMerge, exportFile, exportHtml, _loggerFactory);
+                reportCreator.WriteReport(_context, myPreMerge, exportFile, includeDiagrams, _loggerFactory);
             }
 
             // The session file is also saved before the early exits. A failed save ends the run
@@ -191,7 +191,7 @@ internal class AutomationCommands
                 var modelData = _context.GetModelData();
 
                 // The merged output is rooted at the source model's root unless PrepareOutputItem
-                // returns a different root through root2.
+                // returns a different root through outputRoot.
                 ObjectId targetAssemblyGuid = modelData[Branch.Source].RootId;
                 if (!LicenseValidator.EnsureOutputDirectory(outputPath))
                 {
@@ -199,13 +199,13 @@ internal class AutomationCommands
                     return ExitCode.FileNotAllowedExit;
                 }
 
-                ObjectId root2 = default;
+                ObjectId outputRoot = default;
                 IConfigurationItem configurationItem = diffAndMergeManager.PrepareOutputItem(
-                    sessionManager.GetActiveSessionContext(), outputPath, ref root2);
-                if (root2 != ObjectId.Empty)
+                    sessionManager.GetActiveSessionContext(), outputPath, ref outputRoot);
+                if (outputRoot != ObjectId.Empty)
                 {
                     WriteHost("Output file has changed. Re-Adjusting.");
-                    targetAssemblyGuid = root2;
+                    targetAssemblyGuid = outputRoot;
                 }
             
                 // The target branch is swapped for a factory opened read-write on the output
@@ -565,8 +565,8 @@ internal class AutomationCommands
             ConnectionInfo connectionInfoOutput = EaDbConnectionProvider.ResolveConnectionString(targetName);
 
 
-            ObjectId root1;
-            ObjectId root2;
+            ObjectId sourceRevision;
+            ObjectId targetRevision;
 
             // Both connections stay open together and are disposed in reverse order when the block
             // ends.
@@ -579,16 +579,16 @@ internal class AutomationCommands
                 profileReader.AddEAInternalProfiles(readInput);
                 profileReader.LoadProfilesIntoStore();
 
-                root1 = intermediateModel.Read(service.GetReadConverter(readInput));
+                sourceRevision = intermediateModel.Read(service.GetReadConverter(readInput));
 
                 //Hier OutputConnection
                 using IEaDbReader readOutput = service.GetEaDbReader(connectionInfoOutput.ProviderName, outputDbConnection);
 
-                root2 = intermediateModel.Read(service.GetReadConverter(readOutput));
+                targetRevision = intermediateModel.Read(service.GetReadConverter(readOutput));
 
                 AbstractWriteAdapter<EaDbTaskTransaction> writer = service.GetEaDbWriter(connectionInfoOutput.ProviderName, outputDbConnection);
 
-                writer.Save(intermediateModel, root2, root1, SaveOptions.Default);
+                writer.Save(intermediateModel, targetRevision, sourceRevision, SaveOptions.Default);
             }
             WriteHost($"Transfer returns with {ExitCode.Ok}");
             return ExitCode.Ok;

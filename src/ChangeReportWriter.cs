@@ -14,7 +14,7 @@ using Microsoft.Extensions.Logging;
 
 internal class ChangeReportWriter
 {
-    public void WriteReport(Context ctx, IPreMergeContext preMergeContext, string? outFile, bool abortOnConflict,
+    public void WriteReport(Context ctx, IPreMergeContext preMergeContext, string? outFile, bool includeDiagrams,
         ILoggerFactory loggerFactory)
     {
         var ret = new ChangeReport();
@@ -38,7 +38,7 @@ internal class ChangeReportWriter
         var generator = new ReportGenerator(ctx, diagramNodes, loggerFactory);
 
         Log("Generating Xml report document");
-        ret.ReportDocument = generator.Create(abortOnConflict, reportTask);
+        ret.ReportDocument = generator.Create(includeDiagrams, reportTask);
         // The declaration is written first, on its own line, ahead of the document text.
         ret.RawXmlData = ret.ReportDocument.Declaration?.ToString() + Environment.NewLine +
                          ret.ReportDocument?.ToString();

@@ -72,10 +72,10 @@ public static class Program
             license = new LicenseValidator(serviceProvider.GetRequiredService<ILoggerFactory>());
             commandInterface = new AutomationCommands(serviceProvider);
 
-            var localVersion = Assembly.GetExecutingAssembly();
-            var copyright = localVersion.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright ?? "";
-            var product = localVersion.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? "";
-            var fileVersion = localVersion.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version ?? "";
+            var executingAssembly = Assembly.GetExecutingAssembly();
+            var copyright = executingAssembly.GetCustomAttribute<AssemblyCopyrightAttribute>()?.Copyright ?? "";
+            var product = executingAssembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? "";
+            var fileVersion = executingAssembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version ?? "";
 
             // The banner is printed on every run, including parse failures, so it always comes
             // before any help text.
@@ -102,7 +102,7 @@ public static class Program
                 ModelSources.StarUml |
                 ModelSources.Database);
             // The allowed-source override above runs before dispatch, so every verb sees it. Parse
-            // failures fall through to InvalidArguments. TransferLicense takes only its options
+            // failures fall through to InvalidArguments. Transfer takes only its options
             // and reaches the backend through commandInterface.
             return (int)results.MapResult<
                 DiffOptions,
@@ -119,7 +119,7 @@ public static class Program
                 checkOptions => ConsistencyCheck(checkOptions, serviceProvider),
                 publishOptions => Publish(publishOptions, serviceProvider),
                 exportOptions => SvgExport(exportOptions, serviceProvider),
-                TransferLicense,
+                Transfer,
                 _ => ExitCode.InvalidArguments);
         }
         catch (Exception exception)
@@ -204,13 +204,13 @@ public static class Program
         try
         {
             Uml2Svg.SvgExport.FilenamePattern pattern = Uml2Svg.SvgExport.FilenamePattern.HexGuidSingleFile;
-            if (Enum.IsDefined(typeof(Uml2Svg.SvgExport.FilenamePattern), options.FilennamePattern))
+            if (Enum.IsDefined(typeof(Uml2Svg.SvgExport.FilenamePattern), options.FilenamePattern))
             {
-                pattern = (Uml2Svg.SvgExport.FilenamePattern)options.FilennamePattern;
+                pattern = (Uml2Svg.SvgExport.FilenamePattern)options.FilenamePattern;
             }
             else
             {
-                Console.WriteLine($"Invalid filenname pattern '{options.FilennamePattern}'. Using default value '0'.");
+                Console.WriteLine($"Invalid filenname pattern '{options.FilenamePattern}'. Using default value '0'.");
             }
 
             LogMessage("Model: " + options.Model);
@@ -449,7 +449,7 @@ public static class Program
     /// Only the license is checked here. Source and target are handed to TransferModel without the
     /// model and source checks.
     /// </summary>
-    private static ExitCode TransferLicense(TransferOptions options)
+    private static ExitCode Transfer(TransferOptions options)
     {
         LogMessage("Starting Transfer");
         LogMessage(options.ToString());

@@ -16,7 +16,7 @@ namespace LemonTree.Automation.CommandLine
         /// Not range-checked here; an omitted option leaves the int at 0, the first listed pattern.
         /// </summary>
         [Option("filenamePattern", Required = false,  HelpText = "Naming pattern for exported diagrams (optional, 0 = default). 0 = guid, 1 = path, 2 = combined")]
-        public int FilennamePattern { get; set; }
+        public int FilenamePattern { get; set; }
 
         public override string ToString()
         {
