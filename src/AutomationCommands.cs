@@ -58,9 +58,9 @@ internal class AutomationCommands
 
         _loggerFactory = serviceProvider.GetRequiredService<ILoggerFactory>();
         _logger = _loggerFactory.CreateLogger<AutomationCommands>();
-        // The cast tells the compiler which parameter type the null is for. No startup
-        // configuration is passed, and one Context is shared by every command on this instance.
-        _context = new LemonTree.Backend.Implementation.Manager.Context(serviceProvider, (StartupConfiguration)null);
+        // No startup configuration is passed, and one Context is shared by every command on this
+        // instance.
+        _context = new LemonTree.Backend.Implementation.Manager.Context(serviceProvider, null);
     }
     #region Session tool 
     /// <summary>

@@ -419,8 +419,7 @@ public static class Program
                 // The wrapped value, not the raw input, is both parsed and passed on.
                 var value = LicenseValidator.WrapInBraces(guid);
 
-                Guid guidtest;
-                if (!Guid.TryParse(value, out guidtest))
+                if (!Guid.TryParse(value, out _))
                 {
                     LogMessage("Invalid Guid \"" + guid + "\"");
                     return ExitCode.InvalidArguments;
@@ -475,13 +474,13 @@ public static class Program
         foreach (var errorMessage in errorMessages)
         {
             // Each message is passed with no format arguments.
-            LicenseValidator.LogMessage(errorMessage, Array.Empty<object>());
+            LicenseValidator.LogMessage(errorMessage);
         }
     }
 
     private static void LogMessage(string message)
     {
-        LicenseValidator.LogMessage(message, Array.Empty<object>());
+        LicenseValidator.LogMessage(message);
     }
 
     #endregion
