@@ -17,7 +17,7 @@ internal class ChangeReportWriter
     public void WriteReport(Context ctx, IPreMergeContext preMergeContext, string? outFile, bool includeDiagrams,
         ILoggerFactory loggerFactory)
     {
-        var ret = new ChangeReport();
+        var report = new ChangeReport();
 
         // A node is kept if any branch shows a change, or if a property has a change other than
         // New. Nodes that exist only in Theirs are dropped.
@@ -38,16 +38,16 @@ internal class ChangeReportWriter
         var generator = new ReportGenerator(ctx, diagramNodes, loggerFactory);
 
         Log("Generating Xml report document");
-        ret.ReportDocument = generator.Create(includeDiagrams, reportTask);
+        report.ReportDocument = generator.Create(includeDiagrams, reportTask);
         // The declaration is written first, on its own line, ahead of the document text.
-        ret.RawXmlData = ret.ReportDocument.Declaration?.ToString() + Environment.NewLine +
-                         ret.ReportDocument?.ToString();
-        File.WriteAllText(reportTask.FileName, ret.RawXmlData, Encoding.UTF8);
+        report.RawXmlData = report.ReportDocument.Declaration?.ToString() + Environment.NewLine +
+                            report.ReportDocument?.ToString();
+        File.WriteAllText(reportTask.FileName, report.RawXmlData, Encoding.UTF8);
         Log("Xml report document saved: {0}", reportTask.FileName);
 
         // Validation runs after the file is saved. Issues are only logged, so the report stays on
         // disk and no error is returned.
-        IList<ValidationEventArgs> reportValidationIssues = generator.Validate(ret.ReportDocument);
+        IList<ValidationEventArgs> reportValidationIssues = generator.Validate(report.ReportDocument);
         if (reportValidationIssues.Any())
         {
             string issues = string.Join("\n",
